@@ -41,7 +41,7 @@ public static class Launcher
         }
 
         // A cell already running is signalled instead of started again.
-        if (SignalRunningShield(home, activate, open))
+        if (SignalRunningCell(home, activate, open))
         {
             return 0;
         }
@@ -106,7 +106,7 @@ public static class Launcher
     // Returns true when a running cell was found (and, when asked, signalled to
     // activate or to open the dashboard). Returns false when no cell runs, so a
     // normal start proceeds.
-    private static bool SignalRunningShield(string home, bool activate, bool open)
+    private static bool SignalRunningCell(string home, bool activate, bool open)
     {
         string name = InstanceName();
         Mutex owner;
